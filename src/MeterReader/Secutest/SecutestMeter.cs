@@ -441,8 +441,8 @@ namespace MeterReader.Secutest
             string ret = ReadFromComPort(i);
             KlasaLog.ZapiszBinaryData("PRX?" + i.ToString() + "x:", ret);
             ret = ret.Replace("\r", "").Replace("\n", "");
-            // Removes characters starting at index 1, as many as the position of the first ':'.
-            ret = ret.Remove(1, ret.IndexOf(':'));
+            // Removes characters starting at index 1, as many as the position of the first '='.
+            ret = ret.Remove(1, ret.IndexOf('='));
             // The last character is replaced by ';' so every part ends with a separator.
             ret = ret.Remove(ret.Length - 1) + ';';
             // For records after the first, the leading character is dropped.
