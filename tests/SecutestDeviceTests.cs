@@ -145,6 +145,30 @@ public class SecutestDeviceTests
     }
 
     [Fact]
+    public void MiernikReadsTheSameImageInTheBackgroundAndKeepsItInAFile()
+    {
+        using (TesterStandIn tester = new TesterStandIn("psi"))
+        using (Miernik miernik = new Miernik())
+        {
+            SecutestMeter meter = Found(tester, "SECUTEST-PSI");
+            Assert.Equal(MeterReadResult.Ok, Read(meter));
+            miernik.CzytajDane(tester.Port);
+            for (int i = 0; i < 100 && miernik.ObrazPamieci == null; i++)
+                Thread.Sleep(100);
+            Assert.Equal(meter.ObrazPamieci, miernik.ObrazPamieci);
+            Assert.Equal(meter.ObrazPamieciMOC, miernik.ObrazPamieciMOC);
+
+            string plik = Path.GetTempFileName();
+            Assert.True(miernik.ZapiszObrazDoPliku(plik));
+            Miernik odczyt = new Miernik();
+            Assert.True(odczyt.OdczytajObrazZPliku(plik));
+            Assert.Equal(meter.ObrazPamieci, odczyt.ObrazPamieci);
+            File.Delete(plik);
+            Assert.False(odczyt.OdczytajObrazZPliku(plik));
+        }
+    }
+
+    [Fact]
     public void TheStartFindsTheTesterAndPrintsBothImages()
     {
         using (TesterStandIn tester = new TesterStandIn("psi"))

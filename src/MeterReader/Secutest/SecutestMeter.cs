@@ -117,6 +117,17 @@ namespace MeterReader.Secutest
         /// </summary>
         public void CzytajDane(string com)
         {
+            watek = new System.Threading.Thread(delegate ()
+            {
+                string xon = System.Convert.ToChar(0x11).ToString();
+                portCom.PortName = com;
+                portCom.Open();
+                WyslijDoCOM(SecutestMeterCommandData.DajDaneMocy);
+                _ObrazPamieciMOC = portCom.ReadTo(xon) + xon;
+                WyslijDoCOM(SecutestMeterCommandData.DajDane);
+                _ObrazPamieci = portCom.ReadTo(xon) + xon;
+                portCom.Close();
+            });
             watek.IsBackground = true;
             watek.Start();
         }
