@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using MeterReader;
 using MeterReader.Secutest;
 using Xunit;
@@ -59,7 +60,7 @@ public class SecutestDeviceTests
         return meter;
     }
 
-    private static MeterReadResult Read(SecutestMeter meter)
+    internal static MeterReadResult Read(SecutestMeter meter)
     {
         MeterReadResult? wynik = null;
         ManualResetEvent koniec = new ManualResetEvent(false);
@@ -113,6 +114,18 @@ public class SecutestDeviceTests
         File.Delete(pusta);
     }
 
+    [Theory]
+    [InlineData("psi", "SECUTEST-PSI")]
+    [InlineData("main", "Nx=x")]
+    public void ReadOfAGoneTesterFailsAndFreesThePort(string mode, string expectedReply)
+    {
+        SecutestMeter meter;
+        using (TesterStandIn tester = new TesterStandIn(mode))
+            meter = Found(tester, expectedReply);
+        Assert.Equal(MeterReadResult.Fail4, Read(meter));
+        Assert.True(Task.Run(() => meter.BIP(5)).Wait(10000));
+    }
+
     [Fact]
     public void BipSendsTheBeepCommand()
     {
@@ -141,6 +154,7 @@ public class SecutestDeviceTests
             Assert.False(ok);
             Assert.True(string.IsNullOrEmpty(meter.ObrazPamieci));
             Assert.True(string.IsNullOrEmpty(meter.ObrazPamieciMOC));
+            Assert.True(Task.Run(() => meter.BIP(5)).Wait(10000));
         }
     }
 

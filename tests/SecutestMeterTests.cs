@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Threading;
 using MeterReader;
 using MeterReader.Secutest;
 using Xunit;
@@ -30,17 +29,13 @@ public class SecutestMeterTests
     public void NoTesterOnMissingPortAndReadFails()
     {
         SecutestMeter meter = new SecutestMeter();
+        meter.BIP(5);
+        Assert.Equal(MeterReadResult.Fail, SecutestDeviceTests.Read(meter));
         string searched = null;
         meter.OnSearchCom += delegate (string port) { searched = port; };
         string odp;
         Assert.False(meter.SearchMeterOnPort("/dev/MeterReaderNoSuchPort", out odp));
         Assert.Equal("/dev/MeterReaderNoSuchPort", searched);
-
-        MeterReadResult? wynik = null;
-        ManualResetEvent koniec = new ManualResetEvent(false);
-        meter.OnEndReadData += delegate (MeterReadResult r) { wynik = r; koniec.Set(); };
-        meter.ReadMeasurePointData();
-        Assert.True(koniec.WaitOne(5000));
-        Assert.Equal(MeterReadResult.Fail, wynik);
+        Assert.Equal(MeterReadResult.Fail, SecutestDeviceTests.Read(meter));
     }
 }

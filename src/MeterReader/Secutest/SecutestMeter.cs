@@ -198,7 +198,7 @@ namespace MeterReader.Secutest
 
         private string _ObrazPamieci;
         private string _ObrazPamieciMOC;
-        private string PortZMiernikiem = "";
+        private string PortZMiernikiem = null;
         private bool _PsiModuleInstalled = true;
 
         public string ObrazPamieci { get { return _ObrazPamieci; } }
@@ -318,6 +318,12 @@ namespace MeterReader.Secutest
                     if (onEndReadData != null) onEndReadData(MeterReadResult.Fail4);
                 }
             }
+            finally
+            {
+                // A lock still held when the read failed or was aborted is released.
+                if (System.Threading.Monitor.IsEntered(serialPort))
+                    System.Threading.Monitor.Exit(serialPort);
+            }
         }
 
         // Parser version without the Secutest-PSI module installed..
@@ -410,6 +416,12 @@ namespace MeterReader.Secutest
                 {
                     if (onEndReadData != null) onEndReadData(MeterReadResult.Fail4);
                 }
+            }
+            finally
+            {
+                // A lock still held when the read failed or was aborted is released.
+                if (System.Threading.Monitor.IsEntered(serialPort))
+                    System.Threading.Monitor.Exit(serialPort);
             }
         }
 
