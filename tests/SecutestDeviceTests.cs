@@ -51,9 +51,9 @@ internal sealed class TesterStandIn : IDisposable
 
 public class SecutestDeviceTests
 {
-    private static SecutestMeter Found(TesterStandIn tester, string expectedReply)
+    private static SecutestMeter Found(TesterStandIn tester, string expectedReply, SecutestMeter meter = null)
     {
-        SecutestMeter meter = new SecutestMeter();
+        meter = meter ?? new SecutestMeter();
         string odp;
         Assert.True(meter.SearchMeterOnPort(tester.Port, out odp));
         Assert.Contains(expectedReply, odp);
@@ -73,9 +73,11 @@ public class SecutestDeviceTests
     [Fact]
     public void PsiModuleIsFoundAndItsMemoryRead()
     {
+        using (TesterStandIn bezPsi = new TesterStandIn("main"))
         using (TesterStandIn tester = new TesterStandIn("psi"))
         {
-            SecutestMeter meter = Found(tester, "SECUTEST-PSI");
+            // The same meter found without the PSI module first must read through it afterwards.
+            SecutestMeter meter = Found(tester, "SECUTEST-PSI", Found(bezPsi, "Nx=x"));
             Assert.Equal(MeterReadResult.Ok, Read(meter));
             Assert.StartsWith("WERTE0=01;230.1;0.05;1.20;0.31;0.48$", meter.ObrazPamieci);
             Assert.Contains(";02;229.8;0.07;1.10;0.29;0.52$", meter.ObrazPamieci);

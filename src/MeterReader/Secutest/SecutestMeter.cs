@@ -809,6 +809,7 @@ namespace MeterReader.Secutest
                     if (reply[2] == "SECUTEST-PSI")
                     {
                         PortZMiernikiem = port;
+                        _PsiModuleInstalled = true;
                         odp = reply[2];
                         return true;
                     }
