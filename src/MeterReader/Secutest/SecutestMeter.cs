@@ -120,13 +120,19 @@ namespace MeterReader.Secutest
             watek = new System.Threading.Thread(delegate ()
             {
                 string xon = System.Convert.ToChar(0x11).ToString();
-                portCom.PortName = com;
-                portCom.Open();
-                WyslijDoCOM(SecutestMeterCommandData.DajDaneMocy);
-                _ObrazPamieciMOC = portCom.ReadTo(xon) + xon;
-                WyslijDoCOM(SecutestMeterCommandData.DajDane);
-                _ObrazPamieci = portCom.ReadTo(xon) + xon;
-                portCom.Close();
+                try
+                {
+                    portCom.PortName = com;
+                    portCom.Open();
+                    WyslijDoCOM(SecutestMeterCommandData.DajDaneMocy);
+                    _ObrazPamieciMOC = portCom.ReadTo(xon) + xon;
+                    WyslijDoCOM(SecutestMeterCommandData.DajDane);
+                    _ObrazPamieci = portCom.ReadTo(xon) + xon;
+                }
+                // A port that cannot be opened or read leaves the images unset instead of ending
+                // the program; the port is closed so a later read can open it again.
+                catch (Exception) { }
+                finally { portCom.Close(); }
             });
             watek.IsBackground = true;
             watek.Start();
