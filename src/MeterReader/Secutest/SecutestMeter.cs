@@ -142,11 +142,13 @@ namespace MeterReader.Secutest
         {
             try
             {
-                System.IO.FileStream strumien = new System.IO.FileStream(nazwaPliku, System.IO.FileMode.Create, System.IO.FileAccess.Write);
-                System.IO.StreamWriter stw = new System.IO.StreamWriter(strumien);
-                stw.Write(_ObrazPamieci);
-                stw.Close();
-                strumien.Close();
+                using (System.IO.FileStream strumien = new System.IO.FileStream(nazwaPliku, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                {
+                    System.IO.StreamWriter stw = new System.IO.StreamWriter(strumien);
+                    stw.Write(_ObrazPamieci);
+                    stw.Close();
+                    strumien.Close();
+                }
                 return true;
             }
             catch
