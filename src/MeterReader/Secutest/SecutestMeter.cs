@@ -556,7 +556,7 @@ namespace MeterReader.Secutest
         /// Reads until a 50 ms poll returns nothing. Progress reports the byte count when the
         /// number is -1, otherwise the record number.
         /// </summary>
-        private string ReadFromComPort(int sequentiaMeasurementlNumber)
+        private string ReadFromComPort(int sequentialMeasurementNumber)
         {
             try
             {
@@ -568,10 +568,10 @@ namespace MeterReader.Secutest
                     odczyt = serialPort.ReadExisting();
                     tmp += odczyt;
                     if (onProgresReadData != null)
-                        if (sequentiaMeasurementlNumber == -1)
+                        if (sequentialMeasurementNumber == -1)
                             onProgresReadData(tmp.Length, 0, false);
                         else
-                            onProgresReadData(sequentiaMeasurementlNumber, 0, false);
+                            onProgresReadData(sequentialMeasurementNumber, 0, false);
                 }
                 while (odczyt.Length > 0 && _AbortThread == false);
                 return tmp;
