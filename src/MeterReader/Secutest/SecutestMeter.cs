@@ -42,7 +42,7 @@ namespace MeterReader.Secutest
         /// </summary>
         public static string Pip(byte ton)
         {
-            return _pip + ton.ToString() + CHKSUM(_pip + ton.ToString()) + System.Convert.ToChar(13);
+            return _pip + ton.ToString() + CHKSUM(_pip + ton.ToString()) + CR;
         }
 
         public static string SprawdzObecnoscMiernika
@@ -592,7 +592,7 @@ namespace MeterReader.Secutest
         private string OdczytMocy(bool showProgress)
         {
             String odczyt = String.Empty;
-            String tmp = String.Empty;;
+            String tmp = String.Empty;
 
             SendToComChain(SecutestMeterCommandData.DajDaneMocy);
 
@@ -638,8 +638,7 @@ namespace MeterReader.Secutest
 
         public Image GetImage()
         {
-            System.Drawing.Image i = GetBitmapFromAssemby("MeterReader.Secutest.Secutest." + _meterName.ToLower() + ".png");
-            return i;
+            return GetBitmapFromAssemby("MeterReader.Secutest.Secutest." + _meterName.ToLower() + ".png");
         }
 
         public override void FillData(string flameType, string flameData)
@@ -855,7 +854,7 @@ namespace MeterReader.Secutest
                         odp += odczyt;
                         if (odczyt.Length <= 0)
                             break;
-                    } while (true && _AbortThread == false);
+                    } while (_AbortThread == false);
                 }
                 else
                     odp = string.Empty;
