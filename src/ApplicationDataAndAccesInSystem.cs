@@ -19,12 +19,12 @@ internal class ApplicationDataAndAccesInSystem
             FileSecurity fSecurity = File.GetAccessControl(plik);
             // Only explicit rules (false) are read, not inherited ones, and identities are
             // resolved as NTAccount names.
-            AuthorizationRuleCollection acl = fSecurity.GetAccessRules(false, true, Type.GetType("System.Security.Principal.NTAccount"));
+            AuthorizationRuleCollection acl = fSecurity.GetAccessRules(false, true, typeof(NTAccount));
 
             foreach (FileSystemAccessRule ace in acl)
             {
-                string sid = ace.IdentityReference.Value.ToString();
-                fSecurity.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow));
+                string account = ace.IdentityReference.Value;
+                fSecurity.AddAccessRule(new FileSystemAccessRule(account, FileSystemRights.FullControl, AccessControlType.Allow));
             }
             File.SetAccessControl(plik, fSecurity);
         }
@@ -42,11 +42,11 @@ internal class ApplicationDataAndAccesInSystem
         if (wersja.Major < 6)
             return;
         DirectorySecurity fSecurity = Directory.GetAccessControl(directory);
-        AuthorizationRuleCollection acl = fSecurity.GetAccessRules(false, true, Type.GetType("System.Security.Principal.NTAccount"));
+        AuthorizationRuleCollection acl = fSecurity.GetAccessRules(false, true, typeof(NTAccount));
         foreach (FileSystemAccessRule ace in acl)
         {
-            string sid = ace.IdentityReference.Value.ToString();
-            fSecurity.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow));
+            string account = ace.IdentityReference.Value;
+            fSecurity.AddAccessRule(new FileSystemAccessRule(account, FileSystemRights.FullControl, AccessControlType.Allow));
         }
         Directory.SetAccessControl(directory, fSecurity);
     }
