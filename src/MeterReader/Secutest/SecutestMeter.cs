@@ -246,7 +246,7 @@ namespace MeterReader.Secutest
                     System.Windows.Forms.MessageBox.Show("serialPort = null");
                     onEndReadData(MeterReadResult.Fail2);
                     return;
-                };
+                }
 
                 if (PortZMiernikiem == null)
                 {
@@ -349,7 +349,7 @@ namespace MeterReader.Secutest
                     System.Windows.Forms.MessageBox.Show("serialPort = null");
                     onEndReadData(MeterReadResult.Fail2);
                     return;
-                };
+                }
 
                 if (PortZMiernikiem == null)
                 {
