@@ -69,7 +69,16 @@ namespace MeterReader
         public void ReadMeasurePointData()
         {
             _AbortThread = false;
-            _readThread = new Thread(ReadMeasurePointDataThred);
+            _readThread = new Thread(delegate ()
+            {
+                try { ReadMeasurePointDataThred(); }
+                finally
+                {
+                    // A port lock still held when the read failed or was aborted is released.
+                    if (Monitor.IsEntered(serialPort))
+                        Monitor.Exit(serialPort);
+                }
+            });
             _readThread.IsBackground = true;
             _readThread.Start();
         }

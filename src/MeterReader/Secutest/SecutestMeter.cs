@@ -326,12 +326,6 @@ namespace MeterReader.Secutest
                     if (onEndReadData != null) onEndReadData(MeterReadResult.Fail4);
                 }
             }
-            finally
-            {
-                // A lock still held when the read failed or was aborted is released.
-                if (System.Threading.Monitor.IsEntered(serialPort))
-                    System.Threading.Monitor.Exit(serialPort);
-            }
         }
 
         // Parser version without the Secutest-PSI module installed..
@@ -424,12 +418,6 @@ namespace MeterReader.Secutest
                 {
                     if (onEndReadData != null) onEndReadData(MeterReadResult.Fail4);
                 }
-            }
-            finally
-            {
-                // A lock still held when the read failed or was aborted is released.
-                if (System.Threading.Monitor.IsEntered(serialPort))
-                    System.Threading.Monitor.Exit(serialPort);
             }
         }
 
